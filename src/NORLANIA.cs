@@ -14,7 +14,7 @@ using System.Reflection;
 
 namespace GalleMex
 {
-    class NORLANIA
+    public class NORLANIA
     {
         private static string NORLANIA_DATA_FOLDER;
         private const String LOTS = "LOTS";
@@ -27,6 +27,7 @@ namespace GalleMex
         private static bool Init = false;
         private static int retries = 0;
         private static int max_retries = 4;
+        private static readonly object LogLock = new object();
 
         public static void InstallFont()
         {
@@ -232,6 +233,7 @@ namespace GalleMex
                 var LOG_FOLDER = NORLANIA_DATA_FOLDER.Replace("DATA", "LOG");
                 if (!Directory.Exists(LOG_FOLDER))
                     Directory.CreateDirectory(LOG_FOLDER);
+                lock (LogLock)
                 using (StreamWriter file = new StreamWriter(LOG_FOLDER + "log.csv", true))
                 {
                     file.WriteLine(DateTime.Now.ToString() + " " + v);
