@@ -45,4 +45,11 @@ public class ExportsTests
         Assert.Equal("third_modified by C#", Marshal.PtrToStringBSTR(slots[2]));
         Assert.All(slots.Skip(strings.Length), slot => Assert.Equal(IntPtr.Zero, slot));
     }
+
+    [Fact]
+    public void EmbedDllLeavesAnAssemblyWithoutResourceToTheRuntime()
+    {
+        NORLANIA.EmbedDll();
+        Assert.Throws<System.IO.FileNotFoundException>(() => System.Reflection.Assembly.Load("GalleMex.NotEmbedded"));
+    }
 }
