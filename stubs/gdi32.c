@@ -4,7 +4,6 @@
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
-#include <string.h>
 
 int AddFontResourceW(const uint16_t *fileName)
 {
