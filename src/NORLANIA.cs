@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
+using System.Globalization;
 using System.Threading;
 using System.Reflection;
 
@@ -49,7 +50,7 @@ namespace GalleMex
                         int result = AddFontResource(path);
                         var error = Marshal.GetLastWin32Error();
 
-                        if (error != 0)
+                        if (result == 0)
                         {
                             Log(new Win32Exception(error).Message);
                             Log("Font Install Failed : " + path);
@@ -91,6 +92,7 @@ namespace GalleMex
         public static String WebClientHttpGetResponse([MarshalAs(UnmanagedType.LPWStr)] String _url) {
             if (!Init)
             {
+                if (_url.Contains("*")) NORLANIA_DATA_FOLDER = _url.Split('*')[1];
                 Log("Initializing dll environment");
                 InstallFont();
                 Init = true;
@@ -186,11 +188,11 @@ namespace GalleMex
                 }
                 catch (WebException ex)
                 {
-
+                    Log(ex.Message);
                 }
                 catch (Exception ex)
                 {
-
+                    Log(ex.Message);
                 }
                 finally
                 {
@@ -200,6 +202,7 @@ namespace GalleMex
 
         public static void GetDataFromServerLocal(String _url)
         {
+            var _folder = NORLANIA_DATA_FOLDER;
             ThreadPool.QueueUserWorkItem(o =>
             {
                 try
@@ -210,7 +213,7 @@ namespace GalleMex
                         Log("Downloading History Files");
                         Log("Making Request : " + _url);
                         var content = client.DownloadString(_url);
-                        CategorizeDataLocal(content);
+                        CategorizeDataLocal(content, _folder);
                         Log("Download Complete");
                     }
                 }
@@ -218,7 +221,9 @@ namespace GalleMex
                 {
                     while (ex != null) { Log(ex.Message); ex = ex.InnerException; }
                     Log("Request Failed, sending retry signal to mt4");
-                    File.WriteAllText(NORLANIA_DATA_FOLDER + @"web_status.csv", @"failed");
+                    if (!Directory.Exists(_folder))
+                        Directory.CreateDirectory(_folder);
+                    File.WriteAllText(_folder + @"web_status.csv", @"failed");
                 }
                 finally
                 {
@@ -244,14 +249,14 @@ namespace GalleMex
             }
         }
 
-        private static void CategorizeDataLocal(String text)
+        private static void CategorizeDataLocal(String text, String folder)
         {
             Log("Cataloging History Files");
             try
             {
-                if (!Directory.Exists(NORLANIA_DATA_FOLDER))
-                    Directory.CreateDirectory(NORLANIA_DATA_FOLDER);
-                File.WriteAllText(NORLANIA_DATA_FOLDER + @"first_response.csv", text);
+                if (!Directory.Exists(folder))
+                    Directory.CreateDirectory(folder);
+                File.WriteAllText(folder + @"first_response.csv", text);
                 char delimiter = '!';
                 String[] _outerResponse = text.Split(delimiter);
                 for (int _C = 0; _C < _outerResponse.Length; _C++)
@@ -293,16 +298,16 @@ namespace GalleMex
                                 double _avgLongPrice = jsonResponse.symbols[_D].avgLongPrice;
                                 double _avgShortPrice = jsonResponse.symbols[_D].avgShortPrice;
 
-                                double longP_ = (_longVolume == 0 || _shortVolume == 0 ? 0 : (_longVolume * 100) / (_shortVolume + _longVolume));
-                                double shortP_ = (_longVolume == 0 || _shortVolume == 0 ? 0 : (_shortVolume * 100) / (_shortVolume + _longVolume));
+                                double longP_ = (_shortVolume + _longVolume == 0 ? 0 : (_longVolume * 100) / (_shortVolume + _longVolume));
+                                double shortP_ = (_shortVolume + _longVolume == 0 ? 0 : (_shortVolume * 100) / (_shortVolume + _longVolume));
                                 
                                 _symbols[_D] = _name;
-                                longP[_D] = String.Format("{0},{1},{2}#", _dt, _shortPositions, _longPositions);
-                                shortP[_D] = String.Format("{0},{1},{2}#", _dt, _shortPercentage, _longPercentage);
-                                longV[_D] = String.Format("{0},{1},{2}#", _dt, _shortVolume, _longVolume);
-                                shortV[_D] = String.Format("{0},{1},{2}#", _dt, shortP_, longP_);
+                                longP[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPositions, _longPositions);
+                                shortP[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPercentage, _longPercentage);
+                                longV[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortVolume, _longVolume);
+                                shortV[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, shortP_, longP_);
                             }
-                            SaveOutlookDataLocal(_symbols, longP, shortP, longV, shortV);
+                            SaveOutlookDataLocal(_symbols, longP, shortP, longV, shortV, folder);
                         }
 
                     }
@@ -315,7 +320,7 @@ namespace GalleMex
             }
         }
 
-        private static void SaveOutlookDataLocal(String[] pairs, String[] pos, String[] posPerc, String[] lots, String[] lotsPerc)
+        private static void SaveOutlookDataLocal(String[] pairs, String[] pos, String[] posPerc, String[] lots, String[] lotsPerc, String folder)
         {
             for (int a = 0; a < pairs.Length; a++)
             {
@@ -324,7 +329,7 @@ namespace GalleMex
                     Log("Skipping invalid symbol name : " + pairs[a]);
                     continue;
                 }
-                String dir = NORLANIA_DATA_FOLDER;
+                String dir = folder;
                 String path = dir + pairs[a] + "_POSITIONS.csv";
                 using (StreamWriter file = new StreamWriter(path, true))
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,6 +10,7 @@ using Xunit;
 
 // Starts stubs/server.py over a folder of its own and, as the terminal does, makes the DLL's first
 // call: the history download into a data folder, which also installs the font through the stub proxy.
+// The history is filed under a culture that writes decimals with a comma.
 public class WebStub : IDisposable
 {
     public readonly string Root, Www, Data, Log, FirstAnswer;
@@ -23,7 +25,7 @@ public class WebStub : IDisposable
         Log = Path.Combine(Root, "MQL4", "Files", "LOG", "log.csv");
         File.WriteAllText(Path.Combine(Www, "FontsFree-Net-Segoe-UI-Bold.ttf"), "");
         File.WriteAllText(Path.Combine(Www, "history"),
-            "2026.12.01 10:00@{\"symbols\":[{\"name\":\"EURUSD\",\"shortPercentage\":40,\"longPercentage\":60,\"shortVolume\":10,\"longVolume\":30,\"shortPositions\":200,\"longPositions\":300}," +
+            "2026.12.01 10:00@{\"symbols\":[{\"name\":\"EURUSD\",\"shortPercentage\":40,\"longPercentage\":60,\"shortVolume\":10.5,\"longVolume\":31.5,\"shortPositions\":200,\"longPositions\":300}," +
             "{\"name\":\"EUR/GBP\",\"shortPercentage\":50,\"longPercentage\":50,\"shortVolume\":1,\"longVolume\":1,\"shortPositions\":1,\"longPositions\":1}]}!" +
             "2026.12.01 11:00@{\"symbols\":[{\"name\":\"EURUSD\",\"shortPercentage\":45,\"longPercentage\":55,\"shortVolume\":0,\"longVolume\":20,\"shortPositions\":210,\"longPositions\":290}]}!");
 
@@ -35,7 +37,7 @@ public class WebStub : IDisposable
         WaitFor(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } });
         WebRequest.DefaultWebProxy = new WebProxy(Url, true);
 
-        File.Delete("Segoe UI Bold.ttf");
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
         FirstAnswer = NORLANIA.WebClientHttpGetResponse(Url + "history*" + Data);
     }
 
@@ -56,7 +58,7 @@ public class WebStub : IDisposable
 
     public string LogText() { try { return File.ReadAllText(Log); } catch (IOException) { return ""; } }
 
-    public void Dispose() { server.Kill(); Directory.Delete(Root, true); }
+    public void Dispose() { CultureInfo.DefaultThreadCurrentCulture = null; server.Kill(); Directory.Delete(Root, true); }
 }
 
 public class WebJobsTests : IClassFixture<WebStub>
@@ -75,8 +77,8 @@ public class WebJobsTests : IClassFixture<WebStub>
         Assert.Equal(File.ReadAllText(Path.Combine(stub.Www, "history")), File.ReadAllText(stub.Data + "first_response.csv"));
         Assert.Equal(new[] { "2026.12.01 10:00,200,300#", "2026.12.01 11:00,210,290#" }, Lines("EURUSD_POSITIONS.csv"));
         Assert.Equal(new[] { "2026.12.01 10:00,40,60#", "2026.12.01 11:00,45,55#" }, Lines("EURUSD_POSITIONSPERC.csv"));
-        Assert.Equal(new[] { "2026.12.01 10:00,10,30#", "2026.12.01 11:00,0,20#" }, Lines("EURUSD_LOTS.csv"));
-        Assert.Equal(new[] { "2026.12.01 10:00,25,75#", "2026.12.01 11:00,0,0#" }, Lines("EURUSD_LOTSPERC.csv"));
+        Assert.Equal(new[] { "2026.12.01 10:00,10.5,31.5#", "2026.12.01 11:00,0,20#" }, Lines("EURUSD_LOTS.csv"));
+        Assert.Equal(new[] { "2026.12.01 10:00,25,75#", "2026.12.01 11:00,0,100#" }, Lines("EURUSD_LOTSPERC.csv"));
         Assert.Contains("Skipping invalid symbol name : EUR/GBP", stub.LogText());
     }
 
@@ -90,8 +92,11 @@ public class WebJobsTests : IClassFixture<WebStub>
     [Fact]
     public void FailedHistoryRequestSignalsRetry()
     {
-        NORLANIA.WebClientHttpGetResponse(stub.DeadUrl + "history*" + stub.Data);
-        var status = stub.Data + "web_status.csv";
+        // The first call's work logs before the call below takes the log to another folder.
+        WebStub.WaitFor(() => stub.LogText().Contains("Download Complete") && stub.LogText().Contains("Font Installed"));
+        var folder = stub.Data + "new/";
+        NORLANIA.WebClientHttpGetResponse(stub.DeadUrl + "history*" + folder);
+        var status = folder + "web_status.csv";
         WebStub.WaitFor(() => File.Exists(status) && File.ReadAllText(status) == "failed");
     }
 
