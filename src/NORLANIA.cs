@@ -278,10 +278,10 @@ namespace GalleMex
                         var _countSymbols = jsonResponse.symbols.Count;
                         String[] _symbols = new String[_countSymbols];
 
-                        String[] longP = new String[_countSymbols];
-                        String[] shortP = new String[_countSymbols];
-                        String[] longV = new String[_countSymbols];
-                        String[] shortV = new String[_countSymbols];
+                        String[] pos = new String[_countSymbols];
+                        String[] posPerc = new String[_countSymbols];
+                        String[] lots = new String[_countSymbols];
+                        String[] lotsPerc = new String[_countSymbols];
 
                         if (_countSymbols > 0)
                         {
@@ -298,16 +298,16 @@ namespace GalleMex
                                 double _avgLongPrice = jsonResponse.symbols[_D].avgLongPrice;
                                 double _avgShortPrice = jsonResponse.symbols[_D].avgShortPrice;
 
-                                double longP_ = (_shortVolume + _longVolume == 0 ? 0 : (_longVolume * 100) / (_shortVolume + _longVolume));
-                                double shortP_ = (_shortVolume + _longVolume == 0 ? 0 : (_shortVolume * 100) / (_shortVolume + _longVolume));
+                                double longLotsPerc = (_shortVolume + _longVolume == 0 ? 0 : (_longVolume * 100) / (_shortVolume + _longVolume));
+                                double shortLotsPerc = (_shortVolume + _longVolume == 0 ? 0 : (_shortVolume * 100) / (_shortVolume + _longVolume));
                                 
                                 _symbols[_D] = _name;
-                                longP[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPositions, _longPositions);
-                                shortP[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPercentage, _longPercentage);
-                                longV[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortVolume, _longVolume);
-                                shortV[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, shortP_, longP_);
+                                pos[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPositions, _longPositions);
+                                posPerc[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortPercentage, _longPercentage);
+                                lots[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, _shortVolume, _longVolume);
+                                lotsPerc[_D] = String.Format(CultureInfo.InvariantCulture, "{0},{1},{2}#", _dt, shortLotsPerc, longLotsPerc);
                             }
-                            SaveOutlookDataLocal(_symbols, longP, shortP, longV, shortV, folder);
+                            SaveOutlookDataLocal(_symbols, pos, posPerc, lots, lotsPerc, folder);
                         }
 
                     }
