@@ -74,13 +74,13 @@ namespace GalleMex
             {
                 String dllName = "GalleMex.";
                 dllName += new AssemblyName(args.Name).Name + ".dll";
-                using (Stream Imgstream = Assembly.GetExecutingAssembly()
+                using (Stream assemblyStream = Assembly.GetExecutingAssembly()
                        .GetManifestResourceStream(dllName))
                 {
-                    if (Imgstream == null)
+                    if (assemblyStream == null)
                         return null;
-                    Byte[] assemblyData = new Byte[Imgstream.Length];
-                    Imgstream.Read(assemblyData, 0, assemblyData.Length);
+                    Byte[] assemblyData = new Byte[assemblyStream.Length];
+                    assemblyStream.Read(assemblyData, 0, assemblyData.Length);
                     return Assembly.Load(assemblyData);
                 }
             };
@@ -104,10 +104,10 @@ namespace GalleMex
                 {
                     var _split = _url.Split('*');
                     var _actualUrl = _split[0];
-                    var _file = _split[1];
-                    NORLANIA_DATA_FOLDER = _file;
+                    var _folder = _split[1];
+                    NORLANIA_DATA_FOLDER = _folder;
                     GetDataFromServerLocal(_actualUrl);
-                    return "DOWNLOADING HISTORY FROM SERVER : "+ _actualUrl + " TO FILE : " + _file + " ";
+                    return "DOWNLOADING HISTORY FROM SERVER : "+ _actualUrl + " TO FILE : " + _folder + " ";
                 }
                 catch (Exception ex)
                 {
