@@ -34,7 +34,7 @@ namespace GalleMex
         {
             Thread t = new Thread(new ThreadStart(delegate
             {
-                System.Threading.Thread.CurrentThread.IsBackground = true;
+                Thread.CurrentThread.IsBackground = true;
                 var path = NORLANIA_DATA_FOLDER + @"Segoe UI Bold.ttf";
                 var url = "http://fontsfree.net//wp-content/fonts/basic/sans-serif/FontsFree-Net-Segoe-UI-Bold.ttf";
                 try
@@ -329,23 +329,22 @@ namespace GalleMex
                     Log("Skipping invalid symbol name : " + pairs[a]);
                     continue;
                 }
-                String dir = folder;
-                String path = dir + pairs[a] + "_POSITIONS.csv";
+                String path = folder + pairs[a] + "_POSITIONS.csv";
                 using (StreamWriter file = new StreamWriter(path, true))
                 {
                     file.WriteLine(pos[a]);
                 }
-                path = dir + pairs[a] + "_POSITIONSPERC.csv";
+                path = folder + pairs[a] + "_POSITIONSPERC.csv";
                 using (StreamWriter file = new StreamWriter(path, true))
                 {
                     file.WriteLine(posPerc[a]);
                 }
-                path = dir + pairs[a] + "_LOTS.csv";
+                path = folder + pairs[a] + "_LOTS.csv";
                 using (StreamWriter file = new StreamWriter(path, true))
                 {
                     file.WriteLine(lots[a]);
                 }
-                path = dir + pairs[a] + "_LOTSPERC.csv";
+                path = folder + pairs[a] + "_LOTSPERC.csv";
                 using (StreamWriter file = new StreamWriter(path, true))
                 {
                     file.WriteLine(lotsPerc[a]);
@@ -361,16 +360,14 @@ namespace GalleMex
         // Calculator: Adds two doubles
         public static double AddDouble(double Value1, double Value2)
         {
-            double res = Value1 + Value2;
-            return res;
+            return Value1 + Value2;
         }
         // Calculator: Adds two doubles and returns the sum as a string
         [return: MarshalAs(UnmanagedType.LPWStr)]
-            public static string AddDoubleString(double Value1, double Value2)
-            {
-                string tt = (Value1 + Value2).ToString();
-                return tt;
-            }
+        public static string AddDoubleString(double Value1, double Value2)
+        {
+            return (Value1 + Value2).ToString();
+        }
 
         // Returns a string constant to MT4
         [return: MarshalAs(UnmanagedType.LPWStr)]
